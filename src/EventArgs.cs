@@ -47,4 +47,10 @@ namespace LANTAVIA
 			Rectangle = rect;
 		}
 	}
+
+	public delegate void MessageEventHandler(object sender, MessageEventArgs e);
+	public delegate void StartupStatusEventHandler(object sender, StartupStatusEventArgs e);
+	public delegate void SizeEventHandler(object sender, SizeEventArgs e);
+
+	public enum InitalStartupSteps { Downloading, Completed, Error }
 }

@@ -77,9 +77,9 @@ namespace LANTAVIA
 			try
 			{
 				items.RemoveAll(x => x.Key == item.Key);
+				items.Insert(0, item);
 				if (items.Count > MaxMRUItems)
 					items.RemoveRange(MaxMRUItems, items.Count - MaxMRUItems);
-				items.Insert(0, item);
 
 			}
 			catch (Exception e)
@@ -122,7 +122,8 @@ namespace LANTAVIA
 			try
 			{
 				Bitmap thumbnail = LANTAVIA.Drawing.Thumbnail.MakeSlice(new Bitmap(ImageStream));
-				thumbnail.Save(string.Format("{0}Recent-{1}-{2}.png", Environment.RecentFilesFolder, sheet.DistrictID, sheet.ID));
+				using (FileStream fs = File.Create(string.Format("{0}Recent-{1}-{2}.png", Environment.RecentFilesFolder, sheet.DistrictID, sheet.ID)))
+					thumbnail.Save(fs, System.Drawing.Imaging.ImageFormat.Png);
 			}
 			catch (Exception e)
 			{

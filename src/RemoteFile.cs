@@ -44,6 +44,7 @@ namespace LANTAVIA
 
 			WebClient wc = new WebClient();
 			wc.DownloadFile(Environment.UpdateServerURL + "LANTAVIA.aspx?g=" + this.Guid, LocalZipFile);
+			File.Delete(Environment.IndexesFolder + LocalName);
 			ZipFile.ExtractToDirectory(LocalZipFile, Environment.IndexesFolder);
 			File.Delete(LocalZipFile);
 

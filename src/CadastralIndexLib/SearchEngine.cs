@@ -100,8 +100,8 @@ namespace LANTAVIA
             using (MD5 md5Hash = MD5.Create())
             {
                 code = Utilities.ByteToHex(md5Hash.ComputeHash(uregd.Key)).Substring(0, 6);
-                code = Utilities.ByteToHex(md5Hash.ComputeHash(Encoding.ASCII.GetBytes(Environment.MachineName.ToUpper()))).Substring(0, 2) + code;
-                code += Environment.ProcessorCount.ToString("00");
+                code = Utilities.ByteToHex(md5Hash.ComputeHash(Encoding.ASCII.GetBytes(System.Environment.MachineName.ToUpper()))).Substring(0, 2) + code;
+                code += System.Environment.ProcessorCount.ToString("00");
             }
 
             // let us take this opportunity to report this new installation
@@ -109,13 +109,13 @@ namespace LANTAVIA
             {
                 using (LANTAVIA.LANTAVIAService.LANTAVIAService service = new LANTAVIA.LANTAVIAService.LANTAVIAService())
                 {
-                    string result = service.UpdateInstallationV4(uregd.Number, Environment.MachineName,
+                    string result = service.UpdateInstallationV4(uregd.Number, System.Environment.MachineName,
                                         System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString(),
-                                        Environment.UserName,
+                                        System.Environment.UserName,
                                         string.Format("<debug><demo /><cl>{0} DS:'{1}'</cl><keystr>{2}</keystr><key>{3}</key><mn>{4}</mn><pc>{5}</pc><sc>{6}</sc></debug>",
                                             System.Globalization.CultureInfo.CurrentCulture.EnglishName,
                                             System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.DateSeparator,
-                                            uregd.KeyString, Utilities.ByteToHex(uregd.Key), Environment.MachineName, Environment.ProcessorCount, code));
+                                            uregd.KeyString, Utilities.ByteToHex(uregd.Key), System.Environment.MachineName, System.Environment.ProcessorCount, code));
                     LogMessage("Server responded: " + result);
                 }
             }
@@ -141,8 +141,8 @@ namespace LANTAVIA
                 SecToken t = new SecToken(UnRegisteredDetails);
 
                 // Add specifics for the specific computer
-                t.MachineName = Environment.MachineName;
-                t.ProcessorCount = Environment.ProcessorCount;
+                t.MachineName = System.Environment.MachineName;
+                t.ProcessorCount = System.Environment.ProcessorCount;
 
                 if (t.IsValid)
                 {
@@ -321,7 +321,7 @@ namespace LANTAVIA
                 if (!IsDemo)
                 {
                     SendStartupMessage("Licence Number: " + RegisteredDetails.Number, "");
-                    SendStartupMessage("Machine Name: " + Environment.MachineName, "");
+                    SendStartupMessage("Machine Name: " + System.Environment.MachineName, "");
                 }
                 SendStartupMessage("Start up Complete!", "");
             }
@@ -412,9 +412,9 @@ namespace LANTAVIA
             {
                 using (LANTAVIA.LANTAVIAService.LANTAVIAService service = new LANTAVIA.LANTAVIAService.LANTAVIAService())
                 {
-                    res = service.UpdateInstallationV4(LicenceNumber, Environment.MachineName,
+                    res = service.UpdateInstallationV4(LicenceNumber, System.Environment.MachineName,
                         System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString(),
-                        Environment.UserName, doc.OuterXml);
+                        System.Environment.UserName, doc.OuterXml);
                 }
             }
             catch (Exception ex)
@@ -477,7 +477,7 @@ namespace LANTAVIA
         // Just a few locations where LANTAVIA might be hiding
         private string[] OldSearchLocations()
         {
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).TrimEnd('\\');
+            string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData).TrimEnd('\\');
             return new string[] {   path + "\\VirtualStore\\Program Files (x86)\\Cadastral Index",
                                     path + "\\VirtualStore\\Program Files (x86)\\CadastralIndex",
                                     path + "\\VirtualStore\\Program Files\\Cadastral Index",
@@ -780,10 +780,9 @@ namespace LANTAVIA
         {
             get
             {
-                string districtname = LandDistrict.GetName(Settings.SelectedDistrict);
                 foreach (IndexFile file in IndexFiles)
                 {
-                    if (file.ToString() == districtname)
+                    if (file.DistrictID == Settings.SelectedDistrict)
                     {
                         return file;
                     }
@@ -911,7 +910,11 @@ namespace LANTAVIA
                         DirectoryInfo di = new DirectoryInfo(path);
                         fi = FindFile(di, GetDVDXmlFile(sheet));
                         if (fi != null)
+                        {
+                            // the library file sits beside the disc's XML file
+                            fi = new FileInfo(Path.Combine(fi.DirectoryName, GetLibraryFilename(sheet)));
                             break;
+                        }
                     }
                 }
 
