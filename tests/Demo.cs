@@ -20,12 +20,18 @@ namespace CadastralIndexLib.Tests
 		static Demo()
 		{
 			LANTAVIA.UpdateServer.Program.Publish(SampleFolder, ServerFolder);
+			int port = FreePort();
+			LANTAVIA.UpdateServer.Program.Start(ServerFolder, port);
+			Environment.UpdateServerURL = "http://127.0.0.1:" + port + "/WebServices/";
+		}
+
+		public static int FreePort()
+		{
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
-			LANTAVIA.UpdateServer.Program.Start(ServerFolder, port);
-			Environment.UpdateServerURL = "http://127.0.0.1:" + port + "/WebServices/";
+			return port;
 		}
 
 		public static string[] Reports => File.Exists(Path.Combine(ServerFolder, "installations.log")) ? File.ReadAllLines(Path.Combine(ServerFolder, "installations.log")) : new string[0];

@@ -446,7 +446,14 @@ namespace LANTAVIA
                                 Environment.LogMessage("Downloading " + localfilename + "...");
 
                                 WebClient downloader = new WebClient();
-                                downloader.DownloadFile(Environment.UpdateServerURL + "LANTAVIA.aspx?getlatest=1", fi.FullName);
+                                // download beside the installer and move it in once whole, so that a cut-off transfer is never taken for it
+                                string partfilename = fi.FullName + ".part";
+                                downloader.DownloadFile(Environment.UpdateServerURL + "LANTAVIA.aspx?getlatest=1", partfilename);
+                                string length = downloader.ResponseHeaders[HttpResponseHeader.ContentLength];
+                                if (length != null && new FileInfo(partfilename).Length != long.Parse(length))
+                                    throw new WebException("The download was cut off.");
+                                fi.Delete();
+                                File.Move(partfilename, fi.FullName);
                                 Environment.LogMessage("Downloaded " + localfilename + "...");
                             }
                             catch (Exception ex)
