@@ -53,7 +53,7 @@ namespace LANTAVIA
 			if (filterSeries)
 				sql += " AND (plans.planseries = @planseries) ";
 
-			sql += string.Format(" LIMIT {0};", 501);
+			sql += string.Format(" LIMIT {0};", SearchEngine.MaxSearchResults);
 
 			using (SQLiteConnection conn = new SQLiteConnection(ConnectionString))
 			using (DataTable resultTable = new DataTable())

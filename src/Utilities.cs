@@ -45,14 +45,14 @@ namespace LANTAVIA
                 ImageCodecInfo info = ImageCodecInfo.GetImageEncoders().First(i => i.MimeType == "image/tiff");
                 EncoderParameters ep = new EncoderParameters(1);
                 //Save first image
-                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, 18L);   //SaveFlagValue.MultiFrame;
+                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
 
                 File.Delete(Filename);
 
                 Bitmap bmp = pages[0];
                 bmp.Save(Filename, info, ep);
 
-                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, 23L); //SaveFlagValue.FrameDimensionPage;
+                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
 
                 //Save remaining images
                 for (int i = 1; i < pages.Count; ++i)
@@ -60,7 +60,7 @@ namespace LANTAVIA
                     bmp.SaveAdd(pages[i], ep);
                 }
 
-                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, 20L);   //SaveFlagValue.Flush;
+                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
                 bmp.SaveAdd(ep);
             }
         }
