@@ -37,7 +37,7 @@ namespace CadastralIndexLib.Tests
 		public static string[] Reports => File.Exists(Path.Combine(ServerFolder, "installations.log")) ? File.ReadAllLines(Path.Combine(ServerFolder, "installations.log")) : new string[0];
 
 		/// <summary>
-		/// Removes what the jobs write: the indexes, the updates, the recent files, the log, Settings.xml and the token file.
+		/// Removes what the library writes: the indexes, the updates, the recent files, the log, Settings.xml and the token file.
 		/// </summary>
 		public static void Clean()
 		{
