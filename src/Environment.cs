@@ -105,12 +105,12 @@ namespace LANTAVIA
 			var userMsg = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + message;
 			try
 			{
+				InMemoryLog.AppendLine(userMsg);
+				OnLogUpdate?.Invoke(null, new MessageEventArgs(userMsg, false));
 				using (TextWriter tw = new StreamWriter(LogFileName, true))
 				{
 					tw.WriteLine(userMsg);
 				}
-				InMemoryLog.AppendLine(userMsg);
-				OnLogUpdate?.Invoke(null, new MessageEventArgs(userMsg, false));
 			}
 			catch (Exception e)
 			{

@@ -121,7 +121,8 @@ namespace LANTAVIA
 			// Save Thumbnail Image
 			try
 			{
-				Bitmap thumbnail = LANTAVIA.Drawing.Thumbnail.MakeSlice(new Bitmap(ImageStream));
+				using (Bitmap image = new Bitmap(ImageStream))
+				using (Bitmap thumbnail = LANTAVIA.Drawing.Thumbnail.MakeSlice(image))
 				using (FileStream fs = File.Create(string.Format("{0}Recent-{1}-{2}.png", Environment.RecentFilesFolder, sheet.DistrictID, sheet.ID)))
 					thumbnail.Save(fs, System.Drawing.Imaging.ImageFormat.Png);
 			}

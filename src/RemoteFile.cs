@@ -42,8 +42,8 @@ namespace LANTAVIA
 		{
 			Environment.LogMessage("Downloading " + LandDistrict.GetName(DistrictID) + " Index...");
 
-			WebClient wc = new WebClient();
-			wc.DownloadFile(Environment.UpdateServerURL + "LANTAVIA.aspx?g=" + this.Guid, LocalZipFile);
+			using (WebClient wc = new WebClient())
+				wc.DownloadFile(Environment.UpdateServerURL + "LANTAVIA.aspx?g=" + this.Guid, LocalZipFile);
 			File.Delete(Environment.IndexesFolder + LocalName);
 			ZipFile.ExtractToDirectory(LocalZipFile, Environment.IndexesFolder);
 			File.Delete(LocalZipFile);

@@ -949,8 +949,8 @@ namespace LANTAVIA
                 }
                 catch (Exception ex)
                 {
-                    OpenImageMessage("Error Opening Library File '" + fi.FullName.TrimEnd('\\') + "\\" + libraryFilename + "': " + ex.Message, true);
-                    Environment.LogMessage("Error Opening Library File '" + fi.FullName.TrimEnd('\\') + "\\" + libraryFilename + "': " + ex.Message);
+                    OpenImageMessage("Error Opening Library File '" + fi.DirectoryName + "\\" + libraryFilename + "': " + ex.Message, true);
+                    Environment.LogMessage("Error Opening Library File '" + fi.DirectoryName + "\\" + libraryFilename + "': " + ex.Message);
                     return results;
                 }
                 sW.Stop();

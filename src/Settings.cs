@@ -162,7 +162,7 @@ namespace LANTAVIA
                 }
                 catch (Exception error)
                 {
-                    Console.WriteLine(error.Message);
+                    Environment.LogMessage("Error Setting " + key + " value in settings: " + error.Message);
                 }
             }
         }

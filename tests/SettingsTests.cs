@@ -34,6 +34,11 @@ namespace CadastralIndexLib.Tests
 			Assert.False(again.UserSelectedLandscape);
 			Assert.Equal(new[] { 10, 20, 300, 400, 800 }, new[] { Settings.ViewFormLeft, Settings.ViewFormTop, Settings.ViewFormWidth, Settings.ViewFormHeight, Settings.MainWindow.Width });
 			Assert.Equal(new Rectangle(1, 2, 3, 4), resized);
+
+			// a setting that can't be saved is reported in the log
+			File.WriteAllText(Environment.SettingsFile, "not xml");
+			again.UserSelectedPrinter = "Laser";
+			Assert.Contains("Error Setting user-selected-printer value in settings: ", File.ReadAllText(Environment.LogsFolder + "Log.txt"));
 		}
 
 		[Fact]
@@ -59,6 +64,11 @@ namespace CadastralIndexLib.Tests
 			Environment.OnLogUpdate += listener;
 			try
 			{
+				// a locked log file still leaves the message in memory and with the listeners
+				using (new FileStream(Environment.LogsFolder + "Log.txt", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+					Environment.LogMessage("locked " + message);
+				Assert.Contains("locked " + message, Environment.LogContent());
+				Assert.EndsWith(" locked " + message, heard);
 				Environment.LogMessage(message);
 			}
 			finally
